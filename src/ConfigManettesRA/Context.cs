@@ -97,7 +97,7 @@ namespace ConfigManettesRA
             var colCfg = CfgFile.ReadAll(c.CollectionCfg);
             string v;
             // The collection file is checked first, so its value wins over the main retroarch.cfg.
-            if (colCfg.TryGetValue("joypad_driver", out v) || mainCfg.TryGetValue("joypad_driver", out v))
+            if (colCfg.TryGetValue("input_joypad_driver", out v) || mainCfg.TryGetValue("input_joypad_driver", out v))
                 c.JoypadDriver = v;
             // Same precedence as the joypad driver: collection first, then the main config.
             if (colCfg.TryGetValue("auto_overrides_enable", out v)
