@@ -28,7 +28,6 @@ namespace BizHawkPadConfig
             {"Right", ("droite", "right")},
             {"DPad", ("croix", "D-pad")},
             {"D-Pad", ("croix", "D-pad")},
-            {"Dpad", ("croix", "D-pad")},
             {"Button", ("bouton", "button")},
             {"Trigger", ("gâchette", "trigger")},
             {"Stick", ("stick", "stick")},
