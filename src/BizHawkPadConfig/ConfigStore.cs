@@ -194,7 +194,7 @@ namespace BizHawkPadConfig
 				File.Copy(ConfigPath, backupFinal, true);
 				// Keeps the five newest backups, including the one just made; a failed delete is
 				// ignored and does not stop the save.
-				foreach (var old in Directory.GetFiles(Path.GetDirectoryName(ConfigPath), "config.ini.avant_manettes_*").OrderByDescending(f => f, StringComparer.Ordinal).Skip(5))
+				foreach (var old in Directory.GetFiles(Path.GetDirectoryName(ConfigPath), Path.GetFileName(ConfigPath) + ".avant_manettes_*").OrderByDescending(f => f, StringComparer.Ordinal).Skip(5))
 					try { File.Delete(old); } catch { }
 			}
 
