@@ -60,10 +60,15 @@ namespace ConfigManettesRA {
                 return IntPtr.Zero;
             }
             if (!_keyboard) return IntPtr.Zero;
-            // Bits 16 to 23: the scan code; bit 24: the extended key flag.
-            string name = KeyNames.FromKeyMessage((int)((lp >> 16) & 0xFF), (lp & 0x1000000) != 0, vk);
+            string name = KeyOf(vk, lp);
             if (name != null) Finish(name, CaptureKind.Keyboard);
             return IntPtr.Zero;
+        }
+
+        // Le nom RetroArch de la touche d'un message WM_KEYDOWN, ou null.
+        internal static string KeyOf(int vk, long lParam) {
+            // Bits 16 to 23: the scan code; bit 24: the extended key flag.
+            return KeyNames.FromKeyMessage((int)((lParam >> 16) & 0xFF), (lParam & 0x1000000) != 0, vk);
         }
 
         private void Finish(string value, CaptureKind kind) {

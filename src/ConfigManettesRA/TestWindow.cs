@@ -45,7 +45,7 @@ namespace ConfigManettesRA {
             if ((lp & 0x40000000) != 0) return IntPtr.Zero;
             int vk = wParam.ToInt32();
             if (vk == 0x1B) { Close(); return IntPtr.Zero; }
-            string name = KeyNames.FromKeyMessage((int)((lp >> 16) & 0xFF), (lp & 0x1000000) != 0, vk);
+            string name = CaptureWindow.KeyOf(vk, lp);
             if (name == null) { Answer(Lang.T("Touche inconnue de RetroArch.", "Key unknown to RetroArch.")); return IntPtr.Zero; }
             Answer(_model.WhatKeyDoes(name, HeldModifiers(name)));
             return IntPtr.Zero;
