@@ -78,15 +78,15 @@ namespace ConfigManettesRA
             if (_viaRetroArch)
             {
                 // Each result is consumed, then the request is written again so RetroArch keeps
-                // capturing.
+                // capturing, even when the result holds no value.
                 if (!File.Exists(_ctx.CaptureResult)) return false;
                 var got = CfgFile.ReadAll(_ctx.CaptureResult);
                 TryDelete(_ctx.CaptureResult);
+                try { File.WriteAllText(_ctx.CaptureRequest, "capture"); }
+                catch { }
                 if (!got.TryGetValue("value", out value) || string.IsNullOrEmpty(value)) return false;
                 string kind;
                 axis = got.TryGetValue("type", out kind) && kind == "axis";
-                try { File.WriteAllText(_ctx.CaptureRequest, "capture"); }
-                catch { }
                 return true;
             }
 
