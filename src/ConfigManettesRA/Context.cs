@@ -145,10 +145,10 @@ namespace ConfigManettesRA
         public Process RetroArchProcess()
         {
             if (RetroArchPid <= 0) return null;
-            try { var pr = Process.GetProcessById(RetroArchPid); return pr.HasExited ? null : pr; }
+            try { var pr = Process.GetProcessById(RetroArchPid); if (!pr.HasExited) return pr; pr.Dispose(); return null; }
             catch { return null; }
         }
-        public bool RetroArchAlive { get { return RetroArchProcess() != null; } }
+        public bool RetroArchAlive { get { using (var pr = RetroArchProcess()) return pr != null; } }
 
         // Override files we write: <config dir>\<core>\<name>.cfg.
         public string CoreOverride(ConsoleDef c)
