@@ -316,6 +316,9 @@ namespace BizHawkPadConfig
 		{
 			Entry e = Selected;
 			if (e == null) return;
+			// The game timer still ticks while a dialog is open and may select another
+			// controller: the key goes to the controller shown when the capture began.
+			PadDef pad = Pad;
 
 			var cap = new CaptureWindow(_store.HandleAlternateKeyboardLayouts, Labels.Entry(e), e.Kind == EntryKind.Axis) { Owner = this };
 			// A cancelled capture changes nothing but returns the focus to the list.
@@ -326,12 +329,12 @@ namespace BizHawkPadConfig
 			// chosen by the entry kind.
 			if (e.Kind != EntryKind.Button)
 			{
-				_store.SetAnalog(Pad.Name, e.Name, Field(e), token);
+				_store.SetAnalog(pad.Name, e.Name, Field(e), token);
 				RefreshSelected();
 				return;
 			}
 
-			var tokens = _store.GetButton(Pad.Name, e.Name);
+			var tokens = _store.GetButton(pad.Name, e.Name);
 
 			// Le bouton a déjà cette touche : ne pas le dupliquer.
 			if (tokens.Any(t => string.Equals(t, token, StringComparison.OrdinalIgnoreCase)))
@@ -342,7 +345,7 @@ namespace BizHawkPadConfig
 
 			// La touche est déjà sur un autre bouton de la manette : proposer de l'enlever de là
 			// (cas « déplacer »), de la garder aux deux endroits, ou d'annuler.
-			List<string> used = _store.ButtonsUsing(Pad.Name, Pad.Buttons, token, e.Name);
+			List<string> used = _store.ButtonsUsing(pad.Name, pad.Buttons, token, e.Name);
 			// The current button is excluded from ButtonsUsing, so only other buttons of this
 			// controller count as conflicts.
 			if (used.Count > 0)
@@ -355,10 +358,17 @@ namespace BizHawkPadConfig
 					Lang.T("Touche déjà utilisée", "Key already used"), MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Yes);
 				if (ans == MessageBoxResult.Cancel) { FocusSelected(_list); return; }
 				// Yes removes the key from every other button that uses it, comparing without case
-				// like the duplicate check above.
+				// like the duplicate check above, and rewrites the rows of those shown in the list.
 				if (ans == MessageBoxResult.Yes)
+				{
 					foreach (string o in used)
-						_store.SetButton(Pad.Name, o, _store.GetButton(Pad.Name, o).Where(t => !string.Equals(t, token, StringComparison.OrdinalIgnoreCase)));
+						_store.SetButton(pad.Name, o, _store.GetButton(pad.Name, o).Where(t => !string.Equals(t, token, StringComparison.OrdinalIgnoreCase)));
+					for (int i = 0; i < _list.Items.Count; i++)
+					{
+						EntryItem row = (EntryItem)_list.Items[i];
+						if (used.Contains(row.Entry.Name)) _list.Items[i] = new EntryItem { Entry = row.Entry, Text = Describe(row.Entry) };
+					}
+				}
 			}
 
 			// Without Add, the new key replaces every existing key of the same device (e.g. a
@@ -370,7 +380,7 @@ namespace BizHawkPadConfig
 			// Insert in range; otherwise the key goes at the end.
 			if (position >= 0 && position <= tokens.Count) tokens.Insert(position, token);
 			else tokens.Add(token);
-			_store.SetButton(Pad.Name, e.Name, tokens);
+			_store.SetButton(pad.Name, e.Name, tokens);
 			RefreshSelected();
 		}
 
@@ -378,6 +388,8 @@ namespace BizHawkPadConfig
 		{
 			Entry e = Selected;
 			if (e == null) return;
+			// As in CaptureKey, the choice dialog lets the game timer select another controller.
+			PadDef pad = Pad;
 			if (e.Kind != EntryKind.Button)
 			{
 				_store.SetAnalog(Pad.Name, e.Name, Field(e), "");
@@ -398,12 +410,12 @@ namespace BizHawkPadConfig
 				if (box.Choice < tokens.Count)
 				{
 					tokens.RemoveAt(box.Choice);
-					_store.SetButton(Pad.Name, e.Name, tokens);
+					_store.SetButton(pad.Name, e.Name, tokens);
 					RefreshSelected();
 					return;
 				}
 			}
-			_store.SetButton(Pad.Name, e.Name, new string[0]);
+			_store.SetButton(pad.Name, e.Name, new string[0]);
 			RefreshSelected();
 		}
 
