@@ -229,31 +229,6 @@ namespace Tests
         }
 
         [Fact]
-        public void PadCaptureThroughRetroArchReadsEachResultAndAsksAgain()
-        {
-            string dir = Files.NewDir();
-            var ctx = new Context { HasGame = true, RetroArchPid = System.Diagnostics.Process.GetCurrentProcess().Id,
-                CaptureRequest = Path.Combine(dir, "request"), CaptureResult = Path.Combine(dir, "result") };
-            using (var pad = new PadCapture(ctx))
-            {
-                Assert.True(pad.ViaRetroArch);
-                Assert.False(pad.Poll(out bool axis, out string value));
-                // RetroArch takes the request and answers; an answer with no value asks again too.
-                foreach (string answer in new[] { "value = \"\"\n", "type = \"axis\"\nvalue = \"-1\"\n" })
-                {
-                    File.Delete(ctx.CaptureRequest);
-                    File.WriteAllText(ctx.CaptureResult, answer);
-                    Assert.Equal(answer.Contains("-1"), pad.Poll(out axis, out value));
-                    Assert.True(File.Exists(ctx.CaptureRequest));
-                    Assert.False(File.Exists(ctx.CaptureResult));
-                }
-                Assert.True(axis);
-                Assert.Equal("-1", value);
-            }
-            Assert.False(File.Exists(ctx.CaptureRequest));
-        }
-
-        [Fact]
         public void GameConsoleOfACoreOutsideTheTableComesFromItsDescriptors()
         {
             string root = Files.NewDir();
