@@ -358,16 +358,12 @@ namespace BizHawkPadConfig
 					Lang.T("Touche déjà utilisée", "Key already used"), MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Yes);
 				if (ans == MessageBoxResult.Cancel) { FocusSelected(_list); return; }
 				// Yes removes the key from every other button that uses it, comparing without case
-				// like the duplicate check above, and rewrites the rows of those shown in the list.
+				// like the duplicate check above, and rebuilds the list so their rows show it gone.
 				if (ans == MessageBoxResult.Yes)
 				{
 					foreach (string o in used)
 						_store.SetButton(pad.Name, o, _store.GetButton(pad.Name, o).Where(t => !string.Equals(t, token, StringComparison.OrdinalIgnoreCase)));
-					for (int i = 0; i < _list.Items.Count; i++)
-					{
-						EntryItem row = (EntryItem)_list.Items[i];
-						if (used.Contains(row.Entry.Name)) _list.Items[i] = new EntryItem { Entry = row.Entry, Text = Describe(row.Entry) };
-					}
+					FillList(_list.SelectedIndex);
 				}
 			}
 
