@@ -388,11 +388,11 @@ namespace BizHawkPadConfig
 			PadDef pad = Pad;
 			if (e.Kind != EntryKind.Button)
 			{
-				_store.SetAnalog(Pad.Name, e.Name, Field(e), "");
+				_store.SetAnalog(pad.Name, e.Name, Field(e), "");
 				RefreshSelected();
 				return;
 			}
-			var tokens = _store.GetButton(Pad.Name, e.Name);
+			var tokens = _store.GetButton(pad.Name, e.Name);
 			// An empty button has nothing to clear, so no refresh or title change happens.
 			if (tokens.Count == 0) return;
 			if (tokens.Count > 1)
