@@ -42,7 +42,7 @@ namespace ConfigManettesRA
                     // clash with anything.
                     if (w != null && m.KeyboardOf(b.Id) != "nul") lines.Add("    ! " + w);
                 }
-                lines.Add("  inversion manette : " + (m.Effective("jvpa_pad_swap") ?? "-")
+                lines.Add("  inversion manette : " + (m.Effective(Model.SwapKey) ?? "-")
                           + " (masque " + m.Swap + ")");
             }
             File.WriteAllLines(outPath, lines, new UTF8Encoding(false));

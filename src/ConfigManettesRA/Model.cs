@@ -482,7 +482,7 @@ namespace ConfigManettesRA
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(backup));
                     File.WriteAllText(backup,
-                        l.OriginalText ?? ("# absent : fichier cree par ConfigManettes\r\n"),
+                        l.OriginalText ?? (Absent + "\r\n"),
                         new UTF8Encoding(false));
                 }
                 if (!l.File.Exists)
