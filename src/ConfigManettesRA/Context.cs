@@ -58,7 +58,7 @@ namespace ConfigManettesRA
                 ReloadSignal = Norm(Get("reload_signal")),
                 CaptureRequest = Norm(Get("capture_request")),
                 CaptureResult = Norm(Get("capture_result")),
-                RetroArchPid = int.TryParse(Get("retroarch_pid"), out var _p) ? _p : 0,
+                RetroArchPid = int.TryParse(Get("retroarch_pid"), out var pid) ? pid : 0,
                 DeviceP1 = Get("device_p1"),
                 AutoOverrides = Get("auto_overrides_enable") != "false"
             };

@@ -54,12 +54,12 @@ namespace ConfigManettesRA
         static string JawsLanguage()
         {
             try {
-                string input = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Freedom Scientific", "JAWS");
-                if (!Directory.Exists(input)) return "";
+                string jawsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Freedom Scientific", "JAWS");
+                if (!Directory.Exists(jawsDir)) return "";
                 // Le dossier de version le plus eleve l'emporte.
                 string dir = null;
                 int best = 0;
-                foreach (var d in Directory.GetDirectories(input)) {
+                foreach (var d in Directory.GetDirectories(jawsDir)) {
                     int v;
                     // Only folders with a purely numeric name count as versions. Folders with a
                     // number of 0 or less are never chosen.
