@@ -81,7 +81,7 @@ namespace ConfigManettesRA
         {
             // The low word of the layout handle is the language identifier of the foreground
             // thread's keyboard layout. Only French-language layouts return true.
-            int lang = (int)((((long)GetKeyboardLayout(0)) & 0xFFFF));
+            int lang = (int)((long)GetKeyboardLayout(0) & 0xFFFF);
             switch (lang) { case 0x040C: case 0x080C: return true; }
             return lang == 0x180C;
         }
@@ -175,7 +175,7 @@ namespace ConfigManettesRA
                 // Numbers 0 to 10 also get their Xbox name. For example, 4 is read as "button 4
                 // (LB on an Xbox controller)". Numbers outside that range are read as the number
                 // alone.
-                if (num >= 0 && num < XboxButtons.Length) label += Lang.T(" (", " (") + XboxButtons[num] + Lang.T(" sur une manette Xbox)", " on an Xbox controller)");
+                if (num >= 0 && num < XboxButtons.Length) label += " (" + XboxButtons[num] + Lang.T(" sur une manette Xbox)", " on an Xbox controller)");
                 return label;
             }
             return value;
