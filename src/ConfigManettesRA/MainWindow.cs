@@ -379,9 +379,8 @@ namespace ConfigManettesRA {
             // The value is rebuilt from both boxes, so changing one box keeps the other's bit.
             int f = (_swapAB.IsChecked == true ? 1 : 0) | (_swapXY.IsChecked == true ? 2 : 0);
             _model.SetSwap(CurrentLevel, f);
-            int i = _list.SelectedIndex;
             // Refilling re-describes every row, because the swap changes what each button reads.
-            FillList(i);
+            FillList(_list.SelectedIndex);
         }
 
         // Retourne vrai si l'enregistrement a réussi (faux si l'écriture a échoué).
