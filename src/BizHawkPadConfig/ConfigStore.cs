@@ -67,8 +67,7 @@ namespace BizHawkPadConfig
 		{
 			// A pending edit overrides the file value, even when the file holds a different one;
 			// only the file value is read when nothing is staged.
-			var v = Pending(section, pad, name) ?? (ConfigSection(section)[pad] as JObject)?[name];
-			return v;
+			return Pending(section, pad, name) ?? (ConfigSection(section)[pad] as JObject)?[name];
 		}
 
 		/// <summary>Valeur du defctrl.json, ou null.</summary>
@@ -154,7 +153,7 @@ namespace BizHawkPadConfig
 			var o = AnalogObject(pad, axis);
 			// An empty value becomes JSON null for every field except "Value", which stays an
 			// empty string.
-			o[field] = string.IsNullOrEmpty(value) && field != "Value" ? JValue.CreateNull() : (JToken)new JValue(value ?? "");
+			o[field] = string.IsNullOrEmpty(value) && field != "Value" ? JValue.CreateNull() : new JValue(value ?? "");
 			Set(Analog, pad, axis, o);
 		}
 
@@ -255,7 +254,7 @@ namespace BizHawkPadConfig
 			{
 				var token = _config["HandleAlternateKeyboardLayouts"];
 				// Only a real JSON boolean counts; a missing key or any other type reads as false.
-				return token != null && token.Type == JTokenType.Boolean && (bool)_config["HandleAlternateKeyboardLayouts"];
+				return token != null && token.Type == JTokenType.Boolean && (bool)token;
 			}
 		}
 	}
