@@ -195,8 +195,8 @@ namespace BizHawkPadConfig
 			// Setting the same index raises no SelectionChanged, so the pads are filled by hand in
 			// that case.
 			if (_console.SelectedIndex == c) FillPads(); else _console.SelectedIndex = c;
-			int p2 = _pad.Items.Cast<PadItem>().ToList().FindIndex(p => p.Pad.Name == padName);
-			if (p2 >= 0 && _pad.SelectedIndex != p2) _pad.SelectedIndex = p2;
+			int padIndex = _pad.Items.Cast<PadItem>().ToList().FindIndex(p => p.Pad.Name == padName);
+			if (padIndex >= 0 && _pad.SelectedIndex != padIndex) _pad.SelectedIndex = padIndex;
 			return true;
 		}
 
@@ -397,7 +397,7 @@ namespace BizHawkPadConfig
 			if (tokens.Count == 0) return;
 			if (tokens.Count > 1)
 			{
-				var choices = tokens.Select(t => (string)Labels.Key(t)).ToList();
+				var choices = tokens.Select(t => Labels.Key(t)).ToList();
 				choices.Add(Lang.T("Toutes les touches", "All keys"));
 				var box = new ChoiceWindow(Lang.T("Effacer quelle touche de ", "Clear which key of ") + Labels.Entry(e) + " ?", choices) { Owner = this };
 				if (box.ShowDialog() != true) { FocusSelected(_list); return; }
@@ -494,7 +494,7 @@ namespace BizHawkPadConfig
 			// BizHawk lit le fichier en fin de chaque image et le supprime : s'il reste, l'image en
 			// cours n'est pas encore passée, ou l'outil n'est pas actif.
 			var sw = Stopwatch.StartNew();
-			Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+			Mouse.OverrideCursor = Cursors.Wait;
 			while (File.Exists(file) && sw.ElapsedMilliseconds < LiveTimeoutMs)
 			{
 				Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
@@ -564,7 +564,7 @@ namespace BizHawkPadConfig
 			{
 				// Reading MainModule throws for processes that cannot be inspected; such an
 				// EmuHawk is treated as running, since its folder is unknown.
-				try { string f = p.MainModule.FileName; }
+				try { _ = p.MainModule.FileName; }
 				catch { return true; } // processus d'un autre utilisateur
 			}
 			return false;
@@ -605,7 +605,7 @@ namespace BizHawkPadConfig
 		{
 			if (Pad == null) return;
 			// Failures to write the state file are ignored; it only restores the last selection.
-			try { File.WriteAllLines(_stateFile, new[] { "console=" + (string)_console.SelectedItem, "manette=" + Pad.Name }); } catch { }
+			try { File.WriteAllLines(_stateFile, new[] { "console=" + _console.SelectedItem, "manette=" + Pad.Name }); } catch { }
 		}
 
 		sealed class PadItem
